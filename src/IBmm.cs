@@ -642,7 +642,7 @@ ByteStream reply = mConnectionHandler.Send(request, true);
       ByteStream request = mConnectionHandler.Allocate(size);
       IntMarshaller.Encode(request.Writer, StubId, mConnectionHandler);
       ByteMarshaller.Encode(request.Writer, mModuleId, mConnectionHandler);
-      IntMarshaller.Encode(request.Writer, (int) FunctionID.BITMAP_OPENFILE, mConnectionHandler);
+      IntMarshaller.Encode(request.Writer, (int) FunctionID.BITMAP_OPEN_FILE, mConnectionHandler);
       OpenModeMarshaller.Encode(request.Writer, mode, mConnectionHandler);
       ByteStream reply = mConnectionHandler.Send(request, true);
   
@@ -660,7 +660,7 @@ ByteStream reply = mConnectionHandler.Send(request, true);
       ByteStream request = mConnectionHandler.Allocate(size);
       IntMarshaller.Encode(request.Writer, StubId, mConnectionHandler);
       ByteMarshaller.Encode(request.Writer, mModuleId, mConnectionHandler);
-      IntMarshaller.Encode(request.Writer, (int) FunctionID.BITMAP_CREATETHUMBNAIL, mConnectionHandler);
+      IntMarshaller.Encode(request.Writer, (int) FunctionID.BITMAP_CREATE_THUMBNAIL, mConnectionHandler);
 
 ByteStream reply = mConnectionHandler.Send(request, true);
       Dus.Assert( reply != null, "The connection was lost unexpectedly during method call but 'Bitmap.CreateThumbnail' has a return value or out params!", "DUS",  "C:\\agent01\\_work\\5\\b\\Release_Win32\\interfaces\\InterMediates\\bmmi.ifcodegen\\generated\\cs2\\bmmi\\csharp2\\src\\BitmapProxy.cs",  192, "CreateThumbnail" );
@@ -677,7 +677,7 @@ ByteStream reply = mConnectionHandler.Send(request, true);
       ByteStream request = mConnectionHandler.Allocate(size);
       IntMarshaller.Encode(request.Writer, StubId, mConnectionHandler);
       ByteMarshaller.Encode(request.Writer, mModuleId, mConnectionHandler);
-      IntMarshaller.Encode(request.Writer, (int) FunctionID.BITMAP_CLOSETHUMBNAIL, mConnectionHandler);
+      IntMarshaller.Encode(request.Writer, (int) FunctionID.BITMAP_CLOSE_THUMBNAIL, mConnectionHandler);
       ThumbnailInfoMarshaller.Encode(request.Writer, info, mConnectionHandler, mBrokers);
       // No result is decoded, so no null-reply check is made; a lost connection passes the reply
       // to Free unchecked.
