@@ -15,7 +15,7 @@ namespace Ixvera.Proglibs.Ipc2
     /// </summary>
     public class Connector
     {
-        public const int DefaultPort = 47110;
+        private const int DefaultPort = 47110;
 
         private readonly List<ConnectionHandler> mServerConnections = new List<ConnectionHandler>();
         private TcpListener mListener;
