@@ -117,8 +117,8 @@ namespace Ixvera.IFace.Bmmi
         }
 
         /// <summary>
-        /// Combines the fields by XOR. Equal values hash the same for the scalar fields, but the
-        /// thumbnail list contributes its own reference-based hash.
+        /// Combines the fields by XOR, the thumbnail list through its entries, so equal values
+        /// hash the same.
         /// </summary>
         public override int GetHashCode()
         {
@@ -139,7 +139,9 @@ namespace Ixvera.IFace.Bmmi
             result ^= Size.GetHashCode();
             result ^= SizeCompressed.GetHashCode();
             if (Thumbnails != null) {
-                result ^= Thumbnails.GetHashCode();
+                foreach (var element in Thumbnails) {
+                    result ^= element?.GetHashCode() ?? 0;
+                }
             }
             return result;
         }
@@ -461,7 +463,7 @@ namespace Ixvera.IFace.Bmmi
         }
 
         /// <summary>
-        /// The thumbnail list adds its reference hash, not a hash of its contents.
+        /// The thumbnail list adds the hashes of its entries.
         /// </summary>
         public override int GetHashCode()
         {
@@ -472,7 +474,9 @@ namespace Ixvera.IFace.Bmmi
             result ^= BitmapOffset.GetHashCode();
             result ^= BitmapSize.GetHashCode();
             if (Thumbnails != null) {
-                result ^= Thumbnails.GetHashCode();
+                foreach (var element in Thumbnails) {
+                    result ^= element?.GetHashCode() ?? 0;
+                }
             }
             return result;
         }

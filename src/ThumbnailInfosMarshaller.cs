@@ -49,10 +49,11 @@ namespace Ixvera.IFace.Bmmi
             BinaryReader data, 
             ConnectionHandler ch, IInterfaceBrokers brokers)
         {
-            // The count sets the list capacity. A negative count makes the List constructor throw
-            // ArgumentOutOfRangeException.
+            // The count sets the list capacity, at most the bytes left in the message. A negative
+            // count makes the List constructor throw ArgumentOutOfRangeException.
             int size = data.ReadInt32();
-            var thumbnailInfos = new List<ThumbnailInfo>(size);
+            var thumbnailInfos = new List<ThumbnailInfo>(
+                (int)Math.Min(size, data.BaseStream.Length - data.BaseStream.Position));
             for (int i = 0; i < size; ++i) {
                 thumbnailInfos.Add(ThumbnailInfoMarshaller.Decode(
                     data, ch, brokers));

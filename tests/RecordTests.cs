@@ -82,12 +82,14 @@ namespace Ixvera.IFace.Bmmi.Tests
             BitmapInfo info = NewInfo();
             BitmapInfo copy = new BitmapInfo(info);
             Assert.Equal(info, copy);
+            Assert.Equal(info.GetHashCode(), copy.GetHashCode());
             copy.Thumbnails[0].Width = 99;
             Assert.Equal(10, info.Thumbnails[0].Width);
 
             FileInfo file = NewFile();
             FileInfo fileCopy = new FileInfo(file);
             Assert.Equal(file, fileCopy);
+            Assert.Equal(file.GetHashCode(), fileCopy.GetHashCode());
             fileCopy.Thumbnails[1].Offset = 99;
             Assert.Equal(52, file.Thumbnails[1].Offset);
 
@@ -144,8 +146,10 @@ namespace Ixvera.IFace.Bmmi.Tests
         }
 
         [Fact]
-        public void Marshallers_RefuseNegativeThumbnailCountOnDecode()
+        public void Marshallers_RefuseBadThumbnailCountOnDecode()
         {
+            Assert.Throws<EndOfStreamException>(() => ThumbnailInfosMarshaller.Decode(
+                new BinaryReader(new MemoryStream(BitConverter.GetBytes(int.MaxValue))), null, null));
             byte[] negative = BitConverter.GetBytes(-1);
             Assert.Throws<ArgumentOutOfRangeException>(
                 () => ThumbnailInfosMarshaller.Decode(new BinaryReader(new MemoryStream(negative)), null, null));
