@@ -135,7 +135,7 @@ namespace Ixvera.IFace.Bmmi {
       ch.Free(result);
       // The connect fails unless the server version string matches CLIENT_VERSION exactly, so both
       // sides must be updated together.
-      Dus.Assert(remoteVersion == CLIENT_VERSION, "Server version differs from client version (" + remoteVersion + " != 1.2.0)" , "DUS",  "C:\\agent01\\_work\\5\\b\\Release_Win32\\interfaces\\InterMediates\\bmmi.ifcodegen\\generated\\cs2\\bmmi\\csharp2\\src\\IBmm.cs",  104, "ConnectUsingBrokers");
+      Dus.Assert(remoteVersion == CLIENT_VERSION, "Server version differs from client version (" + remoteVersion + " != " + CLIENT_VERSION + ")" , "DUS",  "C:\\agent01\\_work\\5\\b\\Release_Win32\\interfaces\\InterMediates\\bmmi.ifcodegen\\generated\\cs2\\bmmi\\csharp2\\src\\IBmm.cs",  104, "ConnectUsingBrokers");
       return proxy;
     }
 
