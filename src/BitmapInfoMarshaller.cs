@@ -57,13 +57,13 @@ namespace Ixvera.IFace.Bmmi
             IntMarshaller.Encode(toSend, item.Size, ch);
             IntMarshaller.Encode(toSend, item.SizeCompressed, ch);
             {
-                var key = item.Thumbnails;
+                var thumbnails = item.Thumbnails;
                 // Thumbnails may not be null on the wire. An empty list is encoded as a count of
                 // 0.
-                Dus.Assert(key != null,
+                Dus.Assert(thumbnails != null,
                     "Marshalling error: Non-optional element " +
                     "'item.Thumbnails' in struct 'BitmapInfo' is null!");
-                ThumbnailInfosMarshaller.Encode(toSend, key, ch, brokers);
+                ThumbnailInfosMarshaller.Encode(toSend, thumbnails, ch, brokers);
             }
         }
 

@@ -169,14 +169,14 @@ namespace Ixvera.IFace.Bmmi
                 case FunctionID.BITMAP_OPEN:
                 {
                     // Decode the method's arguments.
-                    OpenMode modes = OpenModeMarshaller.Decode(
+                    OpenMode mode = OpenModeMarshaller.Decode(
                         data.Reader, ch);
 
                     // Release the incoming buffer back to the heap
                     ch.Free(data);
 
                     // Call the object's method.
-                    BitmapData returnValue = Instance.Open(modes);
+                    BitmapData returnValue = Instance.Open(mode);
 
 
                     // Create a reply with a size large enough for the
@@ -199,14 +199,14 @@ namespace Ixvera.IFace.Bmmi
                 case FunctionID.BITMAP_OPEN_FILE:
                 {
                     // Decode the method's arguments.
-                    OpenMode modes = OpenModeMarshaller.Decode(
+                    OpenMode mode = OpenModeMarshaller.Decode(
                         data.Reader, ch);
 
                     // Release the incoming buffer back to the heap
                     ch.Free(data);
 
                     // Call the object's method.
-                    FileInfo returnValue = Instance.OpenFile(modes);
+                    FileInfo returnValue = Instance.OpenFile(mode);
 
 
                     // Create a reply with a size large enough for the

@@ -39,12 +39,12 @@ namespace Ixvera.IFace.Bmmi
             IntMarshaller.Encode(toSend, item.BitmapOffset, ch);
             IntMarshaller.Encode(toSend, item.BitmapSize, ch);
             {
-                var key = item.Thumbnails;
+                var thumbnails = item.Thumbnails;
                 // The list must not be null. An empty list is encoded as a count of 0.
-                Dus.Assert(key != null,
+                Dus.Assert(thumbnails != null,
                     "Marshalling error: Non-optional element " +
                     "'item.Thumbnails' in struct 'FileInfo' is null!");
-                ThumbnailFileInfosMarshaller.Encode(toSend, key, ch, brokers);
+                ThumbnailFileInfosMarshaller.Encode(toSend, thumbnails, ch, brokers);
             }
         }
 
