@@ -13,41 +13,41 @@ namespace Ixvera.IFace.Bmmi
       public static int SizeOf(List<ThumbnailFileInfo> value)
       {
          // The 4 bytes hold the count prefix, so an empty list sizes to 4.
-         var thisSize = 4;
-         foreach (var param in value)
+         var size = 4;
+         foreach (var thumbnail in value)
          {
-            thisSize += ThumbnailFileInfoMarshaller.SizeOf(param);
+            size += ThumbnailFileInfoMarshaller.SizeOf(thumbnail);
          }
-         return thisSize;
+         return size;
       }
 
       public static void Encode(BinaryWriter toSend, List<ThumbnailFileInfo> thumbnailFileInfos, ConnectionHandler ch, IInterfaceBrokers brokers)
       {
          // Encodes from a copy, so the count written and the records written come from the same
          // snapshot.
-         var paramList = new List<ThumbnailFileInfo>(thumbnailFileInfos);
-         var numOfParams = paramList.Count;
-         toSend.Write(numOfParams);
-         foreach (var param in paramList)
+         var snapshot = new List<ThumbnailFileInfo>(thumbnailFileInfos);
+         var count = snapshot.Count;
+         toSend.Write(count);
+         foreach (var thumbnail in snapshot)
          {
-            ThumbnailFileInfoMarshaller.Encode(toSend, param, ch, brokers);
+            ThumbnailFileInfoMarshaller.Encode(toSend, thumbnail, ch, brokers);
          }
       }
 
       public static List<ThumbnailFileInfo> Decode(BinaryReader data, ConnectionHandler ch, IInterfaceBrokers brokers)
       {
-         var numOfParams = data.ReadInt32();
+         var count = data.ReadInt32();
          // A negative count means a corrupt stream and is rejected; zero yields an empty list.
-         if (numOfParams < 0)
+         if (count < 0)
          {
-            throw new InvalidDataException("Invalid number of thumbnail file records: " + numOfParams);
+            throw new InvalidDataException("Invalid number of thumbnail file records: " + count);
          }
-         var retVal = new List<ThumbnailFileInfo>();
-         for (var paramIndex = 0; paramIndex < numOfParams; paramIndex++)
+         var result = new List<ThumbnailFileInfo>();
+         for (var index = 0; index < count; index++)
          {
-            retVal.Add(ThumbnailFileInfoMarshaller.Decode(data, ch, brokers));
+            result.Add(ThumbnailFileInfoMarshaller.Decode(data, ch, brokers));
          }
-         return retVal;
+         return result;
       }
    }
 }

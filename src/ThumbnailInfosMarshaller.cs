@@ -35,11 +35,11 @@ namespace Ixvera.IFace.Bmmi
         {
             // Works on a snapshot, so the count written and the entries written come from the same
             // list contents.
-            List<ThumbnailInfo> obj = new List<ThumbnailInfo>(thumbnailInfos);
-            int size = obj.Count;
+            List<ThumbnailInfo> snapshot = new List<ThumbnailInfo>(thumbnailInfos);
+            int count = snapshot.Count;
             // BinaryWriter.Write(int) writes 4 bytes, matching sizeof(UInt32) in SizeOf.
-            toSend.Write(size);
-            foreach (var element in obj) {
+            toSend.Write(count);
+            foreach (var element in snapshot) {
                 ThumbnailInfoMarshaller.Encode(
                     toSend, element, ch, brokers);
             }
@@ -51,10 +51,10 @@ namespace Ixvera.IFace.Bmmi
         {
             // The count sets the list capacity, at most the bytes left in the message. A negative
             // count makes the List constructor throw ArgumentOutOfRangeException.
-            int size = data.ReadInt32();
+            int count = data.ReadInt32();
             var thumbnailInfos = new List<ThumbnailInfo>(
-                (int)Math.Min(size, data.BaseStream.Length - data.BaseStream.Position));
-            for (int i = 0; i < size; ++i) {
+                (int)Math.Min(count, data.BaseStream.Length - data.BaseStream.Position));
+            for (int i = 0; i < count; ++i) {
                 thumbnailInfos.Add(ThumbnailInfoMarshaller.Decode(
                     data, ch, brokers));
             }
